@@ -105,7 +105,7 @@ namespace Recon
                         ShowPage("Settings");
                         MessageBox.Show(this, "Review the test notice, enter your player name, save settings, then click Arm tracker and Play WARDOGS.", "First launch");
                     }
-                    else { Arm(); LaunchGame(); }
+                    else { Arm(); Safe(LaunchGame); }
                 }
                 Tick();
             };
@@ -1210,7 +1210,7 @@ namespace Recon
         }
         static string FeedUpload(FeedObservation f)
         {
-            return Store.Json().Serialize(new { id = f.Id, kind = "feed_estimate", block_id = f.BlockId, observed_utc = f.Utc, companion_version = "0.3.0", stats = new { estimate_type = f.Kind, killer = f.Killer, victim = f.Victim } });
+            return Store.Json().Serialize(new { id = f.Id, kind = "feed_estimate", block_id = f.BlockId, observed_utc = f.Utc, companion_version = "0.3.0", @event = new { kind = f.Kind, killer = f.Killer, victim = f.Victim } });
         }
         void QueueForSync()
         {

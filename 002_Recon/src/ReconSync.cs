@@ -216,8 +216,8 @@ namespace Recon
                 // be exactly the official URL built from that device id.
                 if (reply.protocol != 1 || String.IsNullOrWhiteSpace(reply.player_name) || reply.player_name.Length > 80 ||
                     !Regex.IsMatch(reply.device_id ?? "", "^[a-f0-9]{32}$") || String.IsNullOrWhiteSpace(reply.token) || reply.token.Length < 40 || reply.token.Length > 100 ||
-                    reply.profile_url != "https://companion.example/companion?player=" + reply.device_id) throw new InvalidDataException("Invalid pairing result.");
-                string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvteNorCompanion");
+                    reply.profile_url != "https://stats-portal.example/companion?player=" + reply.device_id) throw new InvalidDataException("Invalid pairing result.");
+                string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WardogsReconCompanion");
                 string path = Path.Combine(folder, "website-sync.json"); Directory.CreateDirectory(folder);
                 // An existing file is never overwritten here, so a current pairing and its outbox
                 // cannot be lost by an import.
