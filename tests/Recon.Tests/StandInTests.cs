@@ -21,20 +21,35 @@ namespace Recon.Tests
             }
         }
 
-        [Fact]
-        public void TextReaderSuggestsThePlayersRowOfTheSample()
+        // The call ReadOcr makes: Ocr.ps1 with the sample and the output path.
+        static OcrResult ReadSample()
         {
-            // The call ReadOcr makes: Ocr.ps1 with the image and the output path.
             string output = Path.Combine(Support.TempDir(), "ocr.json");
             string sample = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "samples", "SAMPLE-scoreboard.png");
             using (var p = Support.Start(Path.Combine(Support.Repo, "stubs", "powershell.py"), "-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \"" + Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "src", "Ocr.ps1") + "\" -ImagePath \"" + sample + "\" -OutputPath \"" + output + "\""))
                 Assert.True(p.WaitForExit(45000) && p.ExitCode == 0, p.StandardError.ReadToEnd());
-            var ocr = Store.Json().Deserialize<OcrResult>(File.ReadAllText(output));
+            return Store.Json().Deserialize<OcrResult>(File.ReadAllText(output));
+        }
+
+        [Fact]
+        public void TextReaderSuggestsThePlayersRowOfTheSample()
+        {
+            var ocr = ReadSample();
             var stats = Util.Suggest(ocr, "RECON_TEST");
             Assert.Equal(24, stats["Kills"]);
             Assert.Equal(8, stats["Deaths"]);
             Assert.Equal(3200, stats["Score"]);
             Assert.Empty(Util.Suggest(ocr, "RECON"));
+        }
+
+        [Fact]
+        public void FixtureTestReadsTheBoardOfAWorkerReply()
+        {
+            string dir = Support.TempDir(), reply = Path.Combine(dir, "reply.json"), output = Path.Combine(dir, "out.json");
+            File.WriteAllText(reply, Store.Json().Serialize(new LiveReply { Ok = true, Width = 1000, Board = ReadSample() }));
+            Assert.Equal(0, Program.Main(new[] { "--fixture-test", reply, "RECON_TEST", output }));
+            Assert.Contains("\"Board\":{\"Kills\":24,\"Deaths\":8", File.ReadAllText(output));
+            Assert.Equal(5, Program.Main(new[] { "--fixture-test", reply, "RECON_TEST" }));
         }
     }
 }

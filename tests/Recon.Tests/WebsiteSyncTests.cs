@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Recon.Tests
@@ -28,33 +29,33 @@ namespace Recon.Tests
         static string Record(string id) { return "{\"id\":\"" + id + "\",\"kind\":\"scoreboard\",\"stats\":{\"Kills\":3,\"Deaths\":1}}"; }
 
         [Fact]
-        public void PairUploadAndRefusals()
+        public async Task PairUploadAndRefusals()
         {
             using (var transport = new SyncTransport())
             {
-                var pairing = transport.Post(origin, "/api/companion/pair", Store.Json().Serialize(new { code }), null, true).Result;
+                var pairing = await transport.Post(origin, "/api/companion/pair", Store.Json().Serialize(new { code }), null, true);
                 Assert.Equal(1, pairing.protocol);
                 Assert.Equal("RECON_TEST", pairing.player_name);
                 Assert.Matches("^[a-f0-9]{32}$", pairing.device_id);
 
                 string batch = "{\"protocol\":1,\"records\":[" + Record("a1") + "," + Record("a2") + "]}";
-                var ack = transport.Post(origin, "/api/companion/observations", batch, pairing.token, true).Result;
+                var ack = await transport.Post(origin, "/api/companion/observations", batch, pairing.token, true);
                 Assert.True(ack.ok);
                 Assert.Equal(new[] { "a1", "a2" }, ack.acknowledged);
 
-                var reused = Assert.IsType<SyncFailure>(Assert.Throws<AggregateException>(() => transport.Post(origin, "/api/companion/pair", Store.Json().Serialize(new { code }), null, true).Wait()).InnerException);
+                var reused = await Assert.ThrowsAsync<SyncFailure>(() => transport.Post(origin, "/api/companion/pair", Store.Json().Serialize(new { code }), null, true));
                 Assert.Equal(400, reused.Status);
-                var stranger = Assert.IsType<SyncFailure>(Assert.Throws<AggregateException>(() => transport.Post(origin, "/api/companion/observations", batch, "wrong-token", true).Wait()).InnerException);
+                var stranger = await Assert.ThrowsAsync<SyncFailure>(() => transport.Post(origin, "/api/companion/observations", batch, "wrong-token", true));
                 Assert.Equal(401, stranger.Status);
             }
         }
 
         [Fact]
-        public void PairStdinWritesThePairingTheProgramReads()
+        public async Task PairStdinWritesThePairingTheProgramReads()
         {
             SyncReply pairing;
             using (var transport = new SyncTransport())
-                pairing = transport.Post(origin, "/api/companion/pair", Store.Json().Serialize(new { code }), null, true).Result;
+                pairing = await transport.Post(origin, "/api/companion/pair", Store.Json().Serialize(new { code }), null, true);
             string home = Support.TempDir(), before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             TextReader input = Console.In;
             try
