@@ -115,9 +115,11 @@ function Get-Frame([long]$window) {
     finally { $frame.Dispose() }
 }
 
-# Capture worker: the game window's frame, with the preview and the board and feed crops asked for.
+# A frame of the window: for the capture worker (Window) the preview and the board and feed crops
+# asked for; for the self-test (Hwnd) its Area read as Board.
 function Invoke-Frame($request) {
-    $window = [long]$request['Window']
+    $test = $request.ContainsKey('Hwnd')
+    $window = if ($test) { [long]$request['Hwnd'] } else { [long]$request['Window'] }
     if (-not [Recon.LiveNative]::AllowedWindow($window, [int]$request['Pid'], $ParentId, $SelfTest.IsPresent)) { Close-Capture; return (New-Reply $true 'window_unavailable') }
     $shot = Get-Frame $window
     if ($null -eq $shot) { return (New-Reply $true 'waiting_for_frame') }
@@ -125,26 +127,10 @@ function Invoke-Frame($request) {
     try {
         $reply = New-Reply $true 'frame'
         $reply.Width = $bitmap.Width; $reply.Height = $bitmap.Height; $reply.Stamp = $shot.Stamp; $reply.Utc = $shot.Utc
-        if ($request['Display']) { $reply.Preview = Get-Crop $bitmap (New-Object Recon.ReadArea) 1280 $true }
+        if ($request['Display'] -or $request['IncludeImage']) { $reply.Preview = Get-Crop $bitmap (New-Object Recon.ReadArea) 1280 $true }
+        if ($test) { $reply.Board = Read-Text ([Convert]::FromBase64String((Get-Crop $bitmap (Get-Area $request['Area']) 2600 $false))) }
         if ($request['Gameplay']) { $reply.BoardImage = Get-Crop $bitmap (Get-Area $request['B']) 2600 $false }
         if ($request['Feed']) { $reply.FeedImage = Get-Crop $bitmap (Get-Area $request['F']) 1600 $false }
-        $reply
-    }
-    finally { $bitmap.Dispose() }
-}
-
-# Self-test: a capture of the test window, its area read as Board.
-function Invoke-TestFrame($request) {
-    $window = [long]$request['Hwnd']
-    if (-not [Recon.LiveNative]::AllowedWindow($window, [int]$request['Pid'], $ParentId, $SelfTest.IsPresent)) { return (New-Reply $true 'window_unavailable') }
-    $shot = Get-Frame $window
-    if ($null -eq $shot) { return (New-Reply $true 'waiting_for_frame') }
-    $bitmap = $shot.Bitmap
-    try {
-        $reply = New-Reply $true 'frame'
-        $reply.Width = $bitmap.Width; $reply.Height = $bitmap.Height; $reply.Stamp = $shot.Stamp; $reply.Utc = $shot.Utc
-        $reply.Board = Read-Text ([Convert]::FromBase64String((Get-Crop $bitmap (Get-Area $request['Area']) 2600 $false)))
-        if ($request['IncludeImage']) { $reply.Preview = Get-Crop $bitmap (New-Object Recon.ReadArea) 1280 $true }
         $reply
     }
     finally { $bitmap.Dispose() }
@@ -217,7 +203,7 @@ while ($true) {
         foreach ($key in $raw.Keys) { $request[$key] = $raw[$key] }
         if ([string]$request['Cmd'] -eq 'quit') { break }
         $reply = switch ([string]$request['Action']) {
-            'frame' { if ($request.ContainsKey('Hwnd')) { Invoke-TestFrame $request } else { Invoke-Frame $request } }
+            'frame' { Invoke-Frame $request }
             'regions' { Invoke-Regions $request }
             'image' { $r = New-Reply $true 'image'; $r.Board = Read-Text ([System.IO.File]::ReadAllBytes([string]$request['Path'])); $r }
             default { $r = New-Reply $false 'unknown'; $r.Error = 'Unknown live worker request.'; $r }
