@@ -51,7 +51,7 @@ namespace Recon
                 return LiveChecks.Run(args.Length > 1 ? args[1] : "live-test-results.txt");
 
             if (args.Contains("--ui-snapshot"))
-                return LiveChecks.Render(args[1]);
+                return LiveChecks.Render(args.Length > 1 ? args[1] : "ui-snapshot.png");
 
             string dataDir = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
