@@ -86,8 +86,8 @@ namespace Recon
                             var crop=Rectangle.Intersect(new Rectangle(0,0,w,h),Rectangle.Inflate(r,m,Math.Max(1,m/2)));
                             using(var tile=new Bitmap(crop.Width,crop.Height,PixelFormat.Format32bppArgb))
                             {
-                                using(var tg=Graphics.FromImage(tile))tg.DrawImage(feedCrop,new Rectangle(0,0,crop.Width,crop.Height),crop,GraphicsUnit.Pixel);
-                                if(s>=2)for(int yy=0;yy<crop.Height;yy++)for(int xx=0;xx<crop.Width;xx++)tile.SetPixel(xx,yy,ink[crop.X+xx,crop.Y+yy]?Color.White:Color.Black);
+                                if(s<2)using(var tg=Graphics.FromImage(tile))tg.DrawImage(feedCrop,new Rectangle(0,0,crop.Width,crop.Height),crop,GraphicsUnit.Pixel);
+                                else for(int yy=0;yy<crop.Height;yy++)for(int xx=0;xx<crop.Width;xx++)tile.SetPixel(xx,yy,ink[crop.X+xx,crop.Y+yy]?Color.White:Color.Black);
                                 double f=Math.Min(4.0,Math.Min(48.0/crop.Height,(plan.Width-Origin-24.0)/crop.Width));
                                 int dw=Math.Max(1,(int)(crop.Width*f)),dh=Math.Max(1,(int)(crop.Height*f));
                                 g.DrawImage(tile,new Rectangle(Origin,y+(Step-dh)/2,dw,dh));
